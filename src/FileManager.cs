@@ -191,7 +191,7 @@ namespace EPLauncher
                 try
                 {
                     if (_fileInfo.Exists) return true;
-                    _fileInfo.Create();
+                    _fileInfo.Create().Dispose();
                     _fileInfo = new FileInfo(_fileFullPath);
                     return true;
                 }
