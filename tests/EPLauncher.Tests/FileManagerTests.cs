@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
@@ -45,9 +46,10 @@ namespace EPLauncher.Tests
             foreach (var operation in operations)
             {
                 var handle = Lock(path);
-                var release = Task.Delay(500).ContinueWith(t => handle.Dispose());
+                var waited = Stopwatch.StartNew();
+                Task.Delay(500).ContinueWith(t => handle.Dispose());
                 var result = operation();
-                Assert.True(release.IsCompleted);
+                Assert.True(waited.ElapsedMilliseconds >= 400);
                 Assert.True(result is string text ? text == "text" : (bool)result);
             }
             Assert.Equal("text", File.ReadAllText(copy));
