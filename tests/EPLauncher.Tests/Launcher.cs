@@ -14,14 +14,14 @@ namespace EPLauncher.Tests
         private static readonly string Output = Path.GetDirectoryName(new Uri(typeof(Launcher).Assembly.CodeBase).LocalPath);
         private readonly Process _host;
         private readonly string _root = Path.Combine(Path.GetTempPath(), "eplauncher-" + Guid.NewGuid().ToString("N"));
+        private readonly string _web;
         public readonly string Folder;
-        public readonly string Web;
         public int Port;
 
         public Launcher()
         {
             Folder = Directory.CreateDirectory(Path.Combine(_root, "bot")).FullName;
-            Web = Directory.CreateDirectory(Path.Combine(_root, "web")).FullName;
+            _web = Directory.CreateDirectory(Path.Combine(_root, "web")).FullName;
             Directory.CreateDirectory(Path.Combine(_root, "tmp"));
             foreach (var file in new[] { "EPLauncher.exe", "EPLauncher.exe.config", "DotNetZip.dll" })
                 File.Copy(Path.Combine(Output, file), Path.Combine(Folder, file));
@@ -29,7 +29,7 @@ namespace EPLauncher.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            _host = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Output, "host.py")}\" {Port} \"{Web}\"") { UseShellExecute = false });
+            _host = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Output, "host.py")}\" {Port} \"{_web}\"") { UseShellExecute = false });
             for (var i = 0; ; i++)
             {
                 try
@@ -46,14 +46,14 @@ namespace EPLauncher.Tests
 
         public static string Bot(string version) => Path.Combine(Output, "standins", version, "EVEPilot.exe");
 
-        // Puts the version text and a zip holding the stand-in bot at zipVersion on the host.
-        public void Publish(string text, string zipVersion = "2.0.0", bool beta = false)
+        // Puts the version text and a zip holding the stand-in bot at 2.0.0 on the host.
+        public void Publish(string text, bool beta = false)
         {
-            File.WriteAllText(Path.Combine(Web, beta ? "evepilotbetaupdate.txt" : "evepilotupdate.txt"), text);
-            var zip = Path.Combine(Web, beta ? "evepilot.zip" : "evepilotsetup.zip");
+            File.WriteAllText(Path.Combine(_web, beta ? "evepilotbetaupdate.txt" : "evepilotupdate.txt"), text);
+            var zip = Path.Combine(_web, beta ? "evepilot.zip" : "evepilotsetup.zip");
             using (var archive = new Ionic.Zip.ZipFile())
             {
-                archive.AddFile(Bot(zipVersion), "");
+                archive.AddFile(Bot("2.0.0"), "");
                 archive.Save(zip);
             }
         }
