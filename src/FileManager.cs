@@ -218,6 +218,7 @@ namespace EPLauncher
                             w.Write(text);
                         }
                     }
+                    _fileInfo = new FileInfo(_fileFullPath);
                     return true;
                 }
                 catch (IOException exception)
@@ -243,6 +244,7 @@ namespace EPLauncher
                             w.Write(text);
                         }
                     }
+                    _fileInfo = new FileInfo(_fileFullPath);
                     return true;
                 }
                 catch (IOException exception)

@@ -178,7 +178,7 @@ namespace EPLauncher
                                 Console.WriteLine("Failed to delete old file: " + tempFile);
                         }
 
-                        if (attempts > 1)
+                        if (attempts > 1 && attempts <= 5)
                         {
                             Console.WriteLine("Failed to update bot in " + attempts + " attempts, will restart in " +
                                               (attempts * attempts) + " minutes");

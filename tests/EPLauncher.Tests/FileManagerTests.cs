@@ -75,6 +75,16 @@ namespace EPLauncher.Tests
         }
 
         [Fact]
+        public void WritesToAFileThatWasAbsentKeepWhatEarlierCallsWrote()
+        {
+            var file = new FileManager(Path.Combine(_folder, "new.txt"));
+            Assert.True(file.SetText("a"));
+            Assert.True(file.AppendText("b"));
+            Assert.True(file.AppendText("c"));
+            Assert.Equal("abc", file.ReadAllText());
+        }
+
+        [Fact]
         public void CopyToKeepsTheDestinationsTimesWhenAsked()
         {
             var destination = NewFile("destination.txt", "old");
