@@ -38,7 +38,7 @@ namespace EPLauncher
                 return;
             }
 
-            var argum = new List<string>();
+            var botArgs = new List<string>();
             string name = "EVEPilot.exe";
             var onlyUpdate = false;
             var updateTillBeta = false;
@@ -83,7 +83,7 @@ namespace EPLauncher
                 }
                 else
                 {
-                    argum.Add(arg);
+                    botArgs.Add(arg);
                 }
             }
             string currentFolder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
@@ -247,8 +247,8 @@ namespace EPLauncher
             }
             if (File.Exists(currentFolder + Path.DirectorySeparatorChar + name))
             {
-                var argu = argum.Aggregate("", (current, arg) => current + (arg + " "));
-                Console.WriteLine("Starting bot. Args: " + argu);
+                var botArgsLine = botArgs.Aggregate("", (current, arg) => current + (arg + " "));
+                Console.WriteLine("Starting bot. Args: " + botArgsLine);
 
                 if (updateTillBeta)
                 {
@@ -269,7 +269,7 @@ namespace EPLauncher
                     Thread.Sleep(10000);
                 }
 
-                Process.Start(currentFolder + Path.DirectorySeparatorChar + name, argu.Trim());
+                Process.Start(currentFolder + Path.DirectorySeparatorChar + name, botArgsLine.Trim());
                 if (procDump)
                 {
                     if (File.Exists(currentFolder + Path.DirectorySeparatorChar + "procdump.exe"))
